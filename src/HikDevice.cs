@@ -116,7 +116,7 @@ namespace LormeDor.Front.Plugins.ACS.HikLock
             _queue.Enqueue(() =>
             {
                 //Не трогает карты для персонала
-                if (!CardsOnDevice.Where(c => c.Name.Contains("Staff") && c.Id.Contains(message)).Any()){
+                if (!CardsOnDevice.Where(c => c.Name.Contains("Staff") && c.Id == message).Any()){
                     _driver.SendCard(message, message, _cardLifeTime);
                 }
                 else
@@ -155,9 +155,9 @@ namespace LormeDor.Front.Plugins.ACS.HikLock
         
         public void Dispose()
         {
+            _queue?.Dispose();
             _licenseSlot?.Dispose();
             _driver?.Dispose();
-            _queue?.Dispose();
         }
     }
 }

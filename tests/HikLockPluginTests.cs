@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Threading;
+using System.Threading.Tasks;
 using LormeDor.Front.Plugins.ACS.HikLock.Cache;
 using LormeDor.Front.Plugins.ACS.HikLock.Helpers;
 using LormeDor.Front.Plugins.ACS.HikLock.Properties;
@@ -183,6 +184,9 @@ namespace LormeDor.Front.Plugins.ACS.HikLock.Tests
             queue.Enqueue(() => { Thread.Sleep(100); done.Add(3); });
             queue.Dispose();
             Assert.Equal(new[] { 1, 2, 3 }, done);
+
+            queue.Enqueue(() => { Thread.Sleep(200); queue.Enqueue(() => done.Add(4)); });
+            Assert.True(Task.Run(queue.Dispose).Wait(TimeSpan.FromSeconds(5)));
         }
     }
 }

@@ -51,14 +51,12 @@ namespace LormeDor.Front.Plugins.ACS.HikLock.Helpers
 
         public void Dispose()
         {
+            Task task = null;
             lock (_locker)
             {
-                Task task;
-                if (_lastTask != null && _lastTask.TryGetTarget(out task))
-                {
-                    task.Wait();
-                }
+                _lastTask?.TryGetTarget(out task);
             }
+            task?.Wait();
         }
     }
 }
