@@ -26,7 +26,7 @@ namespace LormeDor.Front.Plugins.ACS.HikLock
         private WClient _client;
 
         private readonly CompositeDisposable _subscriptions = new CompositeDisposable();
-        private readonly Random _randomSeed = new Random();
+        private readonly Random _random = new Random();
         
         private readonly bool _isCashServer = Settings.Default.IsCashServer;
         
@@ -154,7 +154,7 @@ namespace LormeDor.Front.Plugins.ACS.HikLock
         private void OnChequePrint(IViewManager viewManager, IReceiptPrinter receiptPrinter, IProgressBar progressBar)
         {
             var printer = PluginContext.Operations.TryGetReceiptChequePrinter(false);
-            var num = _randomSeed.Next(10000);
+            var num = _random.Next(10000);
             var cardId = ToCardNumber(num);
             try
             {
